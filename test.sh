@@ -1,5 +1,8 @@
 #!/usr/bin/env bash
-# Builds the installer and its tests, and runs the tests under a virtual display.
+# Builds the installer and its tests, sets up the stand-ins (stubs/setup.sh) and runs the tests
+# under a virtual display.
 set -euo pipefail
 cd "$(dirname "$0")"
-xvfb-run -a -s "-screen 0 1024x768x24" dotnet test tests
+dotnet build tests -nologo -v q -clp:NoSummary
+source stubs/setup.sh
+xvfb-run -a -s "-screen 0 1024x768x24" dotnet test tests --no-build
