@@ -5,7 +5,7 @@
 # (./start.sh --smoke). The server stops when the installer ends.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build CompatInstaller.csproj -nologo -v q -clp:NoSummary
+dotnet build CompatInstaller.csproj -nologo -v q
 source stubs/setup.sh
 rm -f "$STUB_STATE/server.port"
 mono "$STUB_STATE/server/UpdateServer.exe" serve "${PLUGIN_VERSION:-3.268.34}" > "$STUB_STATE/server.port" &

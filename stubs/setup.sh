@@ -6,8 +6,8 @@
 # `cert-sync --user` and registers the stand-in Photoshop in Mono's registry under that HOME.
 STUB_STATE=$(mkdir -p "${STUB_STATE:-.stub-state}" && cd "${STUB_STATE:-.stub-state}" && pwd)
 export STUB_STATE
-dotnet build stubs/UpdateServer/UpdateServer.csproj -nologo -v q -clp:NoSummary -o "$STUB_STATE/server"
-dotnet build stubs/Photoshop/Photoshop.csproj -nologo -v q -clp:NoSummary -o "$STUB_STATE/Photoshop 2023"
+dotnet build stubs/UpdateServer/UpdateServer.csproj -nologo -v q -o "$STUB_STATE/server"
+dotnet build stubs/Photoshop/Photoshop.csproj -nologo -v q -o "$STUB_STATE/Photoshop 2023"
 mkdir -p "$STUB_STATE/Photoshop 2023/Plug-ins" "$STUB_STATE/home"
 export STUB_CERT=$STUB_STATE/server.pfx
 if [ ! -f "$STUB_CERT" ]; then

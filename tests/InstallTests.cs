@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class InstallTests
@@ -56,5 +57,15 @@ public class InstallTests
             var error = Assert.Throws<IOException>(() => Install("3.268.34"));
             Assert.Equal("另一项安装或卸载正在进行，请等它结束。", error.Message);
         }
+    }
+
+    [Fact]
+    public void CacheHashesTakesOnlyAHelperThatMatchesTheVerifiedHash()
+    {
+        Install("3.268.34");
+        var installed = new[] { Path.Combine(Plugins, "ZenlarixAI") };
+        var helper = CompatBackend.package.WindowsHelperHash;
+        Assert.Equal(new[] { helper }, WindowsHelper.CacheHashes(installed, helper).ToArray());
+        Assert.Empty(WindowsHelper.CacheHashes(installed, null));
     }
 }

@@ -1,16 +1,41 @@
+using System;
 using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 public class StartTests
 {
+    static int Run(string argument)
+    {
+        var start = new ProcessStartInfo("mono", "CompatInstaller.exe " + argument) { UseShellExecute = false };
+        using (var run = Process.Start(start))
+        {
+            Assert.True(run.WaitForExit(60000), "the installer did not end by itself");
+            return run.ExitCode;
+        }
+    }
+
     [Fact]
     public void SmokeRunShowsTheWindowAndExitsZero()
     {
-        var start = new ProcessStartInfo("mono", "CompatInstaller.exe --smoke") { UseShellExecute = false };
-        using (var run = Process.Start(start))
+        Assert.Equal(0, Run("--smoke"));
+    }
+
+    [Fact]
+    public void UninstallRemovesThePluginFromADetectedPhotoshop()
+    {
+        var photoshop = Stand.Folder();
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hosts", "ps-23.3", "Photoshop.exe"), Path.Combine(photoshop, "Photoshop.exe"));
+        CompatBackend.package = Stand.Package("3.268.34");
+        CompatBackend.CopyPlugin(Path.Combine(photoshop, "Plug-ins"));
+        var name = @"SOFTWARE\Adobe\Photoshop\test-" + Guid.NewGuid().ToString("N");
+        using (var key = Registry.CurrentUser.CreateSubKey(name)) { key.SetValue("ApplicationPath", photoshop); }
+        try
         {
-            Assert.True(run.WaitForExit(60000), "the window did not close by itself");
-            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(0, Run("--uninstall"));
+            Assert.False(Directory.Exists(Path.Combine(photoshop, "Plug-ins", "ZenlarixAI")));
         }
+        finally { Registry.CurrentUser.DeleteSubKeyTree(name, false); }
     }
 }

@@ -34,6 +34,17 @@ public class CompatInstaller : Form
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // With --uninstall the plug-in is removed from every detected Photoshop, without the
+            // window. A backup folder that could not be deleted is named in a message box.
+            if (args.Contains("--uninstall"))
+            {
+                foreach (var target in CompatBackend.Detect())
+                {
+                    var kept = CompatBackend.UninstallFrom(Path.Combine(target.Path, "Plug-ins"), Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+                    if (kept != null) MessageBox.Show("瞬境AI 已卸载，旧文件保存在 " + kept + "。", "瞬境AI");
+                }
+                return 0;
+            }
             using (var form = new CompatInstaller())
             {
                 // With --smoke the window closes itself 1.5 s after it is shown, with no scan or

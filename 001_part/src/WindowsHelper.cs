@@ -78,7 +78,7 @@ static class WindowsHelper {
         // Installations sharing identical helper bytes produce one cache hash.
         HashSet<string> hashes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (string installation in installations) {
-            string helper = Path.Combine(installation, "helper", "ShunjingNetworkHelper.exe");
+            string helper = Path.Combine(installation, "helper", "ZenlarixNetworkHelper.exe");
             if (!File.Exists(helper)) continue;
             string hash = Digest(helper);
             if (IsTrustedHelper(hash, verifiedHash))
@@ -235,7 +235,7 @@ static class WindowsHelper {
         Dictionary<string, string> helperToBridge = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         HashSet<string> legacy = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (string installation in installations) {
-            string helper = Path.Combine(installation, "helper", "ShunjingNetworkHelper.exe");
+            string helper = Path.Combine(installation, "helper", "ZenlarixNetworkHelper.exe");
             if (!File.Exists(helper)) continue;
             string hash = Digest(helper);
             if (!IsTrustedHelper(hash, verifiedHash)) continue;
@@ -249,7 +249,7 @@ static class WindowsHelper {
         if (helperToBridge.Count == 0) return;
         int session;
         using (Process self = Process.GetCurrentProcess()) session = self.SessionId;
-        string[] names = new string[] { "ShunjingNetworkHelper", "瞬境网络助手" };
+        string[] names = new string[] { "ZenlarixNetworkHelper", "瞬境网络助手" };
         foreach (string name in names) {
             foreach (Process process in Process.GetProcessesByName(name)) {
                 using (process) {
@@ -293,7 +293,7 @@ static class WindowsHelper {
                         // The retired obfuscated helper is copied into the
                         // plain leaked name, so do not insist that this
                         // running process's account also name the cache.
-                        if (name == "ShunjingNetworkHelper")
+                        if (name == "ZenlarixNetworkHelper")
                             bridge = Path.Combine(OwnerProfile(handle), ".shunjing-ai-bridge-" + expectedName);
                         Stopwatch wait = Stopwatch.StartNew();
                         // Polls every 400 ms for up to 185 seconds, then aborts the update rather
