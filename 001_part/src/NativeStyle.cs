@@ -33,12 +33,16 @@ internal static class NativeStyle
         ScaleFonts(form, factor);
     }
 
+    /// <summary>
+    /// Children are scaled before their parent: a child that inherits its parent's font would
+    /// otherwise read the already scaled font and be scaled twice.
+    /// </summary>
     static void ScaleFonts(Control control, float factor)
     {
-        control.Font = new Font(control.Font.FontFamily, control.Font.Size * factor, control.Font.Style, control.Font.Unit);
         foreach (Control child in control.Controls)
         {
             ScaleFonts(child, factor);
         }
+        control.Font = new Font(control.Font.FontFamily, control.Font.Size * factor, control.Font.Style, control.Font.Unit);
     }
 }
