@@ -7,34 +7,27 @@ using Xunit;
 
 public class DetectionTests
 {
-    static string Host(string name)
-    {
-        return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hosts", name);
-    }
-
     [Fact]
     public void ReadTargetTakesTheFolderOfPhotoshopFrom23_3()
     {
-        var target = CompatBackend.ReadTarget(Path.Combine(Host("ps-23.3"), "Photoshop.exe"));
-        Assert.Equal(Host("ps-23.3"), target.Path);
+        var target = CompatBackend.ReadTarget(Path.Combine(Stand.Host("ps-23.3"), "Photoshop.exe"));
+        Assert.Equal(Stand.Host("ps-23.3"), target.Path);
         Assert.Equal("Photoshop 2022 · 23.3", target.Label);
     }
 
     [Fact]
     public void ReadTargetRefusesOlderPhotoshopOtherProductsAndEmptyFolders()
     {
-        Assert.Null(CompatBackend.ReadTarget(Host("ps-23.2")));
-        Assert.Null(CompatBackend.ReadTarget(Host("other")));
+        Assert.Null(CompatBackend.ReadTarget(Stand.Host("ps-23.2")));
+        Assert.Null(CompatBackend.ReadTarget(Stand.Host("other")));
         Assert.Null(CompatBackend.ReadTarget(Stand.Folder()));
     }
 
     [Fact]
     public void DetectFindsRegistryEntriesOncePerFolder()
     {
-        var first = Stand.Folder();
-        var second = Stand.Folder();
-        File.Copy(Path.Combine(Host("ps-23.3"), "Photoshop.exe"), Path.Combine(first, "Photoshop.exe"));
-        File.Copy(Path.Combine(Host("ps-23.3"), "Photoshop.exe"), Path.Combine(second, "Photoshop.exe"));
+        var first = Stand.Photoshop();
+        var second = Stand.Photoshop();
         var name = "test-" + Guid.NewGuid().ToString("N");
         var photoshop = @"SOFTWARE\Adobe\Photoshop\" + name;
         var uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + name;

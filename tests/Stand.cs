@@ -16,6 +16,20 @@ static class Stand
         return path;
     }
 
+    /// <summary>A build of the stand-in Photoshop.exe, in the test output's hosts/NAME folder.</summary>
+    public static string Host(string name)
+    {
+        return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hosts", name);
+    }
+
+    /// <summary>A new folder holding a copy of the stand-in Photoshop 23.3.</summary>
+    public static string Photoshop()
+    {
+        var folder = Folder();
+        File.Copy(Path.Combine(Host("ps-23.3"), "Photoshop.exe"), Path.Combine(folder, "Photoshop.exe"));
+        return folder;
+    }
+
     /// <summary>Serves the release and points https_proxy, which HttpClient reads, at the server.</summary>
     public static UpdateServer Serve(string version)
     {

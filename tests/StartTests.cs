@@ -25,8 +25,7 @@ public class StartTests
     [Fact]
     public void UninstallRemovesThePluginFromADetectedPhotoshop()
     {
-        var photoshop = Stand.Folder();
-        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hosts", "ps-23.3", "Photoshop.exe"), Path.Combine(photoshop, "Photoshop.exe"));
+        var photoshop = Stand.Photoshop();
         CompatBackend.package = Stand.Package("3.268.34");
         CompatBackend.CopyPlugin(Path.Combine(photoshop, "Plug-ins"));
         var name = @"SOFTWARE\Adobe\Photoshop\test-" + Guid.NewGuid().ToString("N");
