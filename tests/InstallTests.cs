@@ -49,6 +49,15 @@ public class InstallTests
     }
 
     [Fact]
+    public void InstallOverAVersionedPluginWithoutAPackageAsksForTheDownload()
+    {
+        Install("3.268.34");
+        CompatBackend.package = null;
+        var error = Assert.Throws<IOException>(() => CompatBackend.CopyPlugin(Plugins));
+        Assert.Equal("请先下载并校验最新版插件。", error.Message);
+    }
+
+    [Fact]
     public void InstallRefusesAHeldLock()
     {
         Directory.CreateDirectory(Plugins);

@@ -540,8 +540,8 @@ internal static class CompatBackend
                     Version existingVersion;
                     // The IOException thrown here is not caught by the two handlers below. A newer
                     // installed version therefore aborts the install before anything is staged or
-                    // moved.
-                    if (parsed != null && parsed.TryGetValue("id", out id) && Convert.ToString(id) == "com.zenlarix.ps2023.rebuilt" && parsed.TryGetValue("version", out ver) && Version.TryParse(Convert.ToString(ver), out existingVersion) && existingVersion > new Version(package.Version))
+                    // moved. Without a package, ExtractAndVerify below asks for the download.
+                    if (package != null && parsed != null && parsed.TryGetValue("id", out id) && Convert.ToString(id) == "com.zenlarix.ps2023.rebuilt" && parsed.TryGetValue("version", out ver) && Version.TryParse(Convert.ToString(ver), out existingVersion) && existingVersion > new Version(package.Version))
                     {
                         throw new IOException("已安装的插件更新，请使用同版或更新的安装包。");
                     }
