@@ -67,4 +67,12 @@ public class PackageTests
         var error = Assert.Throws<IOException>(() => OnlinePackage.FromBytes(Encoding.UTF8.GetBytes(metadata), archive));
         Assert.Equal(message, error.Message);
     }
+
+    [Fact]
+    public void ExtractTakesAFolderThatEndsInASeparator()
+    {
+        var folder = Stand.Folder() + Path.DirectorySeparatorChar;
+        Stand.Package("3.268.34").Extract(folder);
+        Assert.True(File.Exists(Path.Combine(folder, "main.js")));
+    }
 }

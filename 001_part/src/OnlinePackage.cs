@@ -301,8 +301,9 @@ internal sealed class OnlinePackage {
     }
     internal void Extract(string dir) {
         Directory.CreateDirectory(dir);
-        // The trailing separator stops "C:\plug" from matching a sibling such as "C:\plugin".
-        string full = Path.GetFullPath(dir) + Path.DirectorySeparatorChar;
+        // The trailing separator stops "C:\plug" from matching a sibling such as "C:\plugin". One
+        // that dir already ends in, as a drive root does, is not doubled.
+        string full = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var item in files) {
             string target = Path.GetFullPath(Path.Combine(dir, item.Key));
             if (!target.StartsWith(full, StringComparison.OrdinalIgnoreCase)) throw new IOException("安装路径异常。");
