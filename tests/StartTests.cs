@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Win32;
 using Xunit;
 
@@ -36,5 +39,25 @@ public class StartTests
             Assert.False(Directory.Exists(Path.Combine(photoshop, "Plug-ins", "ZenlarixAI")));
         }
         finally { Registry.CurrentUser.DeleteSubKeyTree(name, false); }
+    }
+
+    [Fact]
+    public void QuitClosesTheWindowWhileTheCheckWaitsForTheServer()
+    {
+        // A proxy that never answers keeps the online fetch pending.
+        var stall = new TcpListener(IPAddress.Loopback, 0);
+        stall.Start();
+        Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + ((IPEndPoint)stall.LocalEndpoint).Port);
+        try
+        {
+            var form = new CompatInstaller();
+            form.Show();
+            var versions = form.Controls.OfType<VersionPicker>().Single();
+            versions.Items.Add(CompatBackend.ReadTarget(Stand.Photoshop()));
+            versions.SelectedIndex = 0;
+            form.Close();
+            Assert.True(form.IsDisposed);
+        }
+        finally { stall.Stop(); }
     }
 }

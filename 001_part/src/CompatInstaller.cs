@@ -177,9 +177,9 @@ public class CompatInstaller : Form
         install.BackColor = Color.FromArgb(23, 96, 215); install.ForeColor = Color.White;
         install.Enabled = false;
         install.Click += async (s, e) => await Install();
-        // Closing is refused while a check or install runs. Otherwise a pending online fetch is
-        // cancelled.
-        FormClosing += (s, e) => { if (busy) e.Cancel = true; else cancel.Cancel(); };
+        // Closing is refused while an install runs, which is the only busy state after a valid
+        // check. Otherwise a pending online fetch is cancelled.
+        FormClosing += (s, e) => { if (busy && valid) e.Cancel = true; else cancel.Cancel(); };
         ResumeLayout(false); NativeStyle.ApplyDpi(this);
     }
 
