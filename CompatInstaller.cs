@@ -73,10 +73,10 @@ public class CompatInstaller : Form
         var label = new Label
         {
             Text = text, Location = new Point(x, y), Size = new Size(w, h),
-            Font = NativeStyle.Font(size), ForeColor = Color.FromArgb(23, 36, 59),
+            Font = NativeStyle.Font(size), ForeColor = NativeStyle.Ink,
             BackColor = Color.Transparent
         };
-        if (x >= 54 && x <= 62 && y >= 126 && y < 491) label.BackColor = Color.FromArgb(231, 237, 248);
+        if (x >= 54 && x <= 62 && y >= 126 && y < 491) label.BackColor = NativeStyle.Side;
         var left = Controls.OfType<SoftPanel>().FirstOrDefault();
         if (left != null && x >= 54 && x <= 62 && y >= 126 && y < 491)
         {
@@ -174,7 +174,7 @@ public class CompatInstaller : Form
         var quit = new SoftButton(); ButtonAt(quit, "退出", 536, 515, 88); quit.Click += (s, e) => Close();
         ButtonAt(install, "安装或更新瞬境AI", 636, 515, 168);
         quit.Height = 48; install.Height = 48;
-        install.BackColor = Color.FromArgb(23, 96, 215); install.ForeColor = Color.White;
+        install.BackColor = NativeStyle.Blue; install.ForeColor = Color.White;
         install.Enabled = false;
         install.Click += async (s, e) => await Install();
         // Closing is refused while an install runs, which is the only busy state after a valid
