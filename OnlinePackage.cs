@@ -240,7 +240,7 @@ internal sealed class OnlinePackage {
     }
     private static bool ValidRelative(string relative) {
         string[] parts = relative.Split('/');
-        return Enumerable.All(parts, delegate(string p) {
+        return parts.All(delegate(string p) {
             // A segment cannot start with a dot, so "." and ".." are rejected. A trailing dot and
             // reserved device names such as "con.txt" are refused too.
             return Regex.IsMatch(p, @"\A[a-z0-9_-][a-z0-9_.@-]*\z", RegexOptions.IgnoreCase) &&
